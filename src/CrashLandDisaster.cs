@@ -1,5 +1,4 @@
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using Steamworks;
@@ -57,7 +56,7 @@ namespace BeyondTheWall
                 if (bossAttack == 1 && arm == 0) elbow = Vector3.Lerp(guard, guard + Vector3.up * 8f, windup);
                 elbow = Vector3.Lerp(elbow, guard, recovery);
                 Vector3 forearm = Vector3.Lerp(shoulder, elbow, .48f) + finalWalk.right * side * (5f + 5f * windup) + Vector3.up * 3f;
-                ArmSegment(attackUpper[arm], shoulder, forearm, 3f); ArmSegment(attackFore[arm], forearm, elbow, 2.5f);
+                BeamSegment(attackUpper[arm], shoulder, forearm, 3f); BeamSegment(attackFore[arm], forearm, elbow, 2.5f);
                 attackHands[arm].position = elbow;
                 attackHands[arm].rotation = Quaternion.LookRotation((elbow - shoulder).normalized, finalWalk.forward);
                 AnimateBossFingers(arm, windup, strike, recovery);

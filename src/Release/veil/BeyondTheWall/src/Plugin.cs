@@ -15,6 +15,15 @@ public class Plugin : BasePlugin
     public override void Load()
     {
         LogSource = Log;
+        try
+        {
+            Il2CppInterop.Runtime.Injection.ClassInjector.RegisterTypeInIl2Cpp<ArgController>();
+        }
+        catch (Exception ex)
+        {
+            Log.LogError("Could not register ArgController with IL2CPP: " + ex.Message);
+            return;
+        }
         LogSource.LogInfo($"[{ModInfo.NAME}] loaded. A wall without a known door waits between worlds.");
         Harmony harmony = new(ModInfo.GUID);
         harmony.PatchAll();
@@ -29,8 +38,15 @@ public class Plugin : BasePlugin
         bool hadController = controller != null;
         if (controller != null)
             UnityEngine.Object.Destroy(controller);
-        Harmony.UnpatchID(ModInfo.GUID);
+        new Harmony(ModInfo.GUID).UnpatchAll(ModInfo.GUID);
         LogSource.LogInfo($"[{ModInfo.NAME}] unloaded={hadController}.");
         return true;
     }
+}
+
+public static class ModInfo
+{
+    public const string GUID = "callara.bigwalk.beyondthewall";
+    public const string NAME = "Beyond The Wall";
+    public const string VERSION = "0.7.34";
 }
