@@ -78,7 +78,7 @@ public partial class ArgController : MonoBehaviour
                 + forward * Mathf.Sin(a0) * ry) * open * wobble;
             Vector3 end = centre + (finalWalk.right * Mathf.Cos(a1) * rx
                 + forward * Mathf.Sin(a1) * ry) * open * wobble;
-            ArmSegment(p, start, end, 0.09f + 0.025f * Mathf.Sin(bossPhase * 12f + i));
+            BeamSegment(p, start, end, 0.09f + 0.025f * Mathf.Sin(bossPhase * 12f + i));
         }
     }
 

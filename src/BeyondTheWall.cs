@@ -480,7 +480,7 @@ namespace BeyondTheWall
             PrepareForDebugSpawn();
             try
             {
-                activeFigure = BuildFigure("The White One", true);
+                activeFigure = BuildPlayerFigure("The White One", true);
                 activeFigureIsDebug = true;
                 activeFigureIsNaturalWhite = false;
                 activeFigureIsNaturalBlack = false;
@@ -528,7 +528,7 @@ namespace BeyondTheWall
             PrepareForDebugSpawn();
             try
             {
-                activeFigure = BuildFigure("The Black One", false);
+                activeFigure = BuildPlayerFigure("The Black One", false);
                 activeFigureIsDebug = true;
                 activeFigureIsNaturalWhite = false;
                 activeFigureIsNaturalBlack = false;

@@ -217,7 +217,7 @@ public partial class ArgController : MonoBehaviour
         if (activeFigure == null || sharedFigureInstance != (int)replica.Event)
         {
             ClearActiveFigure();
-            activeFigure = BuildFigure(white ? "The White One" : "The Black One", white);
+            activeFigure = BuildPlayerFigure(white ? "The White One" : "The Black One", white);
             if (activeFigure == null) return;
             sharedFigureInstance = (int)replica.Event; activeFigureIsDebug = true;
             activeFigure.transform.position = new Vector3(replica.X, replica.Y, replica.Z);

@@ -78,7 +78,7 @@ public partial class ArgController : MonoBehaviour
         }
 
         if (blackMaterial == null)
-            blackMaterial = MakeMaterial(Color.black);
+            blackMaterial = LandmarkMaterial(Color.black);
         if (blackMaterial == null)
             return;
         if (!ResolveWall())
