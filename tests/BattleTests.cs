@@ -16,6 +16,10 @@ public class BattleTests
         host.RunUntil(() => host.Logged("Local player placed on validated arena ground."), 2);
         Assert.True(host.Player.transform.position.y < -290f);
         Assert.True(host.Logged("Final battle music loaded"));
+        GameLevel.Move(host.Player, Clearing + new Vector3(0, -20, 22));
+        host.Frames(1);
+        Assert.InRange(host.Player.transform.position.y, -297f, -296.8f);
+        Assert.True(host.Logged("Player fell below the arena floor; put back on it"));
 
         GameObject bell1 = GameObject.Find("Anchor bell 1");
         GameLevel.Move(host.Player, bell1.transform.position + new Vector3(1, -1.2f, 0));
