@@ -12,5 +12,4 @@ public class ManualLogSource
     public void LogInfo(object data) => Log("Info", data);
     public void LogWarning(object data) => Log("Warning", data);
     public void LogError(object data) => Log("Error", data);
-    public void LogDebug(object data) => Log("Debug", data);
 }

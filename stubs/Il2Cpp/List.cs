@@ -7,5 +7,4 @@ public class List<T>
     public int Count => items.Count;
     public T this[int index] { get => items[index]; set => items[index] = value; }
     public void Add(T item) => items.Add(item);
-    public bool Remove(T item) => items.Remove(item);
 }

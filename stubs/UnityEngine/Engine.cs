@@ -12,9 +12,8 @@ public static class Time
     public static float unscaledTime { get; private set; }
     public static float deltaTime { get; private set; }
     public static float unscaledDeltaTime { get; private set; }
-    public static int frameCount { get; private set; }
-    internal static void Advance(float dt) { deltaTime = unscaledDeltaTime = dt; time += dt; unscaledTime += dt; frameCount++; }
-    internal static void Reset() { time = unscaledTime = deltaTime = unscaledDeltaTime = 0; frameCount = 0; }
+    internal static void Advance(float dt) { deltaTime = unscaledDeltaTime = dt; time += dt; unscaledTime += dt; }
+    internal static void Reset() { time = unscaledTime = deltaTime = unscaledDeltaTime = 0; }
 }
 
 public static class Application

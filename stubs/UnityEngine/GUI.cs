@@ -56,7 +56,6 @@ public static class GUI
 
 public sealed class GUISkin
 {
-    public GUIStyle box { get; } = new();
     public GUIStyle label { get; } = new() { wordWrap = true };
     public GUIStyle button { get; } = new() { alignment = TextAnchor.MiddleCenter };
 }

@@ -307,7 +307,6 @@ public sealed class Transform : Component, IEnumerable
     public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
     public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
     public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
     public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
