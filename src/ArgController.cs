@@ -331,6 +331,15 @@ public partial class ArgController : MonoBehaviour
         StopChaseMusic();
     }
 
+    public void OnDestroy()
+    {
+        ReleaseHost(true);
+        ClearActiveFigure();
+        ClearLateEntities();
+        DisposeChaseMusic();
+        DisposeDebugMenu();
+    }
+
     private void SetDebugMenu(bool open)
     {
         debugMenuOpen = open;

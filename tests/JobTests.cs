@@ -12,13 +12,18 @@ public class JobTests
     [Fact]
     public void LoadPutsTheControllerIntoTheGameAndUnloadRemovesIt()
     {
-        using var host = new Host();
+        using var host = new Host(progress: "2,4,0");
         Assert.True(host.Logged("[Beyond The Wall] loaded. A wall without a known door waits between worlds."));
         Assert.NotNull(GameObject.Find("Beyond The Wall Controller").GetComponent<ArgController>());
-        host.Frames(1);
+        host.RunUntil(() => host.Logged("The Third Bell is present."), 20);
+        host.Press(Key6);
+        host.Press(Key2);
+        host.RunUntil(() => host.Logged("Black One caught the host"), 10);
         host.Plugin.Unload();
         Assert.Null(GameObject.Find("Beyond The Wall Controller"));
         Assert.True(host.Logged("[Beyond The Wall] unloaded=True."));
+        Assert.Null(GameObject.Find("The Third Bell"));
+        Assert.False(host.Player.bypassUpdate || host.Player.rb.isKinematic, "a caught player gets its controls back");
     }
 
     [Fact]

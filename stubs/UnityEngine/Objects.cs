@@ -46,14 +46,16 @@ public class Object
         if (o is null || o.destroyed || o is Transform) return;
         if (o is GameObject go)
         {
-            foreach (var b in go.GetComponentsInChildren<MonoBehaviour>(true)) if (b.isActiveAndEnabled) b.Call("OnDisable");
+            var behaviours = go.GetComponentsInChildren<MonoBehaviour>(true);
+            foreach (var b in behaviours) if (b.isActiveAndEnabled) b.Call("OnDisable");
+            foreach (var b in behaviours) b.Call("OnDestroy");
             if (go.destroyed) return;
             go.transform.parent?.children.Remove(go.transform);
             go.MarkDestroyed();
         }
         else if (o is Component c)
         {
-            if (c is MonoBehaviour b && b.isActiveAndEnabled) b.Call("OnDisable");
+            if (c is MonoBehaviour b) { if (b.isActiveAndEnabled) b.Call("OnDisable"); b.Call("OnDestroy"); }
             c.gameObject.components.Remove(c);
             c.destroyed = true;
         }
