@@ -11,6 +11,7 @@ public class BattleTests
     public void BattleFromTheArenaSiteThroughErasureBellsAndLaserToTheSurface()
     {
         using var host = new Host();
+        Cursor.lockState = CursorLockMode.Locked;
         host.Run(3);
         GameLevel.Move(host.Player, new Vector3(0, 3, 110));
         host.RunUntil(() => host.Logged("Local player placed on validated arena ground."), 2);
@@ -26,11 +27,13 @@ public class BattleTests
         host.Press(69);
         Assert.True(bell1.activeSelf, "a bell is guarded before three attack cycles");
 
+        host.Press(54);
         host.RunUntil(() => host.Screen.Contains("CONNECTION TO REALITY LOST"), 20);
         host.RunUntil(() => host.Screen.Contains("Button:Respawn near the battle  [Enter]"), 7.1f);
         Assert.Contains("YOU WERE ERASED", host.Screen);
         host.Press(13);
         Assert.DoesNotContain("YOU WERE ERASED", host.Screen);
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
 
         GameObject mark = Host.Find("Attack warning");
         float angle = 0;

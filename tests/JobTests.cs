@@ -58,7 +58,10 @@ public class JobTests
     public void BlackOneHuntsCatchesTheHostAndReturnsItBesideItsCorpse()
     {
         using var host = new Host();
+        Cursor.lockState = CursorLockMode.Locked;
+        Cursor.visible = false;
         host.RunUntil(() => host.Logged("The Black One appears"), 180);
+        host.Press(Key6);
         Transform black = GameObject.Find("The Black One").transform;
         Vector3 start = black.position;
         host.Run(2.4f);
@@ -80,6 +83,7 @@ public class JobTests
         Assert.True(host.Logged("Capture return: restored avatar physics and controls"));
         Assert.InRange(Vector3.Distance(caughtAt, host.Player.transform.position), 0f, 3.5f);
         Assert.InRange(host.Player.transform.position.y, 3f, 3.2f);
+        Assert.True(Cursor.lockState == CursorLockMode.Locked && !Cursor.visible, "play's cursor, not the open menu's");
     }
 
     [Fact]

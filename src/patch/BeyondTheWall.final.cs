@@ -20,12 +20,12 @@ namespace BeyondTheWall
                 if (p.isLocalPlayer)
                 {
                     d.update = p.bypassUpdate; d.late = p.bypassLateUpdate; d.fixedUpdate = p.bypassFixedUpdate; d.wasKinematic = p.rb.isKinematic;
-                    d.cursor = Cursor.visible; d.cursorLock = Cursor.lockState;
+                    SetDebugMenu(false); d.cursor = Cursor.visible; d.cursorLock = Cursor.lockState;
                     d.physics = new HostPhysicsSnapshot(p);
                     p.bypassUpdate = p.bypassLateUpdate = p.bypassFixedUpdate = true; p.rb.isKinematic = true;
                     d.camera = Camera.main;
                     if (d.camera != null) { d.cameraPosition = d.camera.transform.position; d.cameraRotation = d.camera.transform.rotation; }
-                    SetDebugMenu(false); Cursor.visible = true; Cursor.lockState = CursorLockMode.None;
+                    Cursor.visible = true; Cursor.lockState = CursorLockMode.None;
                 }
                 d.root = new GameObject("Binary disintegration " + id);
                 foreach (var renderer in p.GetComponentsInChildren<Renderer>(true))

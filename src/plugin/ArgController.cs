@@ -279,6 +279,7 @@ namespace BeyondTheWall
                 savedKinematic = player.rb.isKinematic;
                 savedGhost = player.playerNetworking.isGhost;
                 savedAudioGhost = player.playerNetworking.isAudioGhost;
+                SetDebugMenu(false);
                 savedCursorVisible = Cursor.visible;
                 savedCursorLock = Cursor.lockState;
                 capturedPhysics = new HostPhysicsSnapshot(player);
@@ -315,6 +316,7 @@ namespace BeyondTheWall
                 savedUpdate = player.bypassUpdate;
                 savedLate = player.bypassLateUpdate;
                 savedFixed = player.bypassFixedUpdate;
+                SetDebugMenu(false);
                 savedCursorVisible = Cursor.visible;
                 savedCursorLock = Cursor.lockState;
                 capturedPhysics = new HostPhysicsSnapshot(player);
