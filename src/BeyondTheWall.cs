@@ -472,7 +472,7 @@ namespace BeyondTheWall
 
         private void DebugSpawnWhiteOne()
         {
-            if (SpawningPaused) return;
+            if (SpawningPaused || dreamSuspended) return;
             debugLateHidden = false;
             if (RequestSharedSpawn(1)) return;
             if (cam == null) cam = Camera.main;
@@ -520,7 +520,7 @@ namespace BeyondTheWall
 
         private void DebugSpawnBlackOne()
         {
-            if (SpawningPaused) return;
+            if (SpawningPaused || dreamSuspended) return;
             debugLateHidden = false;
             if (RequestSharedSpawn(2)) return;
             if (cam == null) cam = Camera.main;

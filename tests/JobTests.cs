@@ -149,6 +149,7 @@ public class JobTests
         Assert.Null(GameObject.Find("The White One"));
         Assert.Null(GameObject.Find("The Third Bell"));
         host.Press(Key1);
+        host.Click("Spawn the\nwhite one  [1]");
         host.Run(90);
         Assert.Null(GameObject.Find("The White One"));
         Assert.False(host.Logged("The White One appears"));
