@@ -59,13 +59,18 @@ public class LobbyTests
         Action tick = () => { leader.Read(); if ((int)(host.Seconds * 60) % 30 == 0) leader.Send(new SharedFrame { Type = 0 }); };
         host.RunUntil(() => host.Logged("following lobby encounter leader; modded peers=1") && leader.GuestNonce != 0, 3, tick);
 
-        leader.Send(new SharedFrame { Type = 1, Kind = 1, Event = 1, X = 2, Y = 3, Z = 8, Remaining = 10 });
+        leader.Send(new SharedFrame { Type = 1, Kind = 1, Event = 1, X = 2, Y = 3, Z = 8, Remaining = 10, White = 2, Black = 4 });
         host.Frames(2, tick);
         Assert.Equal(new Vector3(2, 3, 8), GameObject.Find("The White One").transform.position);
         host.Press(54);
         host.Press(49);
         host.Frames(1, tick);
         Assert.Contains(leader.Received, f => f.Type == 2 && f.Request == 1);
+        host.RunUntil(() => host.Logged("ARG gameplay scene armed."), 3, tick);
+        Assert.Contains("Label:Third bell: enabled", host.Screen);
+        host.Run(9, leader.Read);
+        Assert.Contains("Label:Third bell: locked", host.Screen);
+        host.RunUntil(() => host.Log.Split("following lobby encounter leader").Length > 2, 3, tick);
 
         leader.Send(new SharedFrame { Type = 3, Target = GameLevel.GuestSteamId, Event = 1 });
         host.Frames(2, tick);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Mirror;
 using Steamworks;
@@ -126,6 +127,7 @@ public partial class ArgController : MonoBehaviour
                 bossDead.Clear(); bossDeathEvents.Clear();
                 if (bossState == 1) bossEpoch = Time.unscaledTime - FinalBossRules.CombatElapsed(bossAttack, bossCycle, bossPhase);
                 else if (bossState == 0) { bossEpoch = Time.unscaledTime; bossPhase = 0; bossCycle = -1; }
+                if (SharedFollower) ReloadOwnProgress();
                 sharedAuthority = desired; sharedAuthorityNonce = desiredNonce; sharedSnapshotAt = 0;
                 ScheduleNextEvent(45f, 100f);
                 Plugin.LogSource.LogInfo("Shared encounters: " + (SharedFollower ? "following lobby encounter leader" : "leading lobby encounters") + "; modded peers=" + sharedPeers.Count);
@@ -144,6 +146,12 @@ public partial class ArgController : MonoBehaviour
                 Plugin.LogSource.LogWarning("Encounter sync: " + e.Message);
             }
         }
+    }
+    // A follower shows the leader's progress; its own, unchanged while it followed, is in its file.
+    private void ReloadOwnProgress()
+    {
+        try { progress.Load(File.Exists(progressPath) ? File.ReadAllText(progressPath) : "0,0,0"); }
+        catch (Exception e) { Plugin.LogSource.LogWarning("Progress load: " + e.Message); }
     }
     private SharedFrame NewSharedFrame(byte type) => new SharedFrame { Type = type, Host = sharedHost, Actor = sharedActor, Nonce = sharedNonce, Sequence = ++sharedSequence };
     private void SendShared(ulong target, SharedFrame frame)
