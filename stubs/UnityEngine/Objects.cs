@@ -48,8 +48,8 @@ public class Object
         {
             var behaviours = go.GetComponentsInChildren<MonoBehaviour>(true);
             foreach (var b in behaviours) if (b.isActiveAndEnabled) b.Call("OnDisable");
-            foreach (var b in behaviours) b.Call("OnDestroy");
             if (go.destroyed) return;
+            foreach (var b in behaviours) b.Call("OnDestroy");
             go.transform.parent?.children.Remove(go.transform);
             go.MarkDestroyed();
         }
