@@ -121,7 +121,7 @@ namespace BeyondTheWall
             AnimateBossAttack(attackTarget, won);
             AnimateExtraAttacks(attackTarget, won || !bossGroundReady);
             AnimateRiftAttacks(attackTarget, won || !bossGroundReady);
-            AnimateBossPolish(attackTarget, won || !bossGroundReady);
+            AnimateBossDetail(attackTarget, won || !bossGroundReady);
 
             if (!bossGroundReady)
             {
@@ -187,7 +187,7 @@ namespace BeyondTheWall
         {
             if (laserRoot != null) laserRoot.SetActive(false);
             if (skyRipRoot != null) skyRipRoot.SetActive(false);
-            if (polishRoot != null) polishRoot.SetActive(false);
+            if (detailRoot != null) detailRoot.SetActive(false);
             if (riftRoot != null) riftRoot.SetActive(false);
             if (extraRoot != null) extraRoot.SetActive(false);
             if (waveRoot != null) waveRoot.SetActive(false);
@@ -236,7 +236,7 @@ namespace BeyondTheWall
             waveRoot = null;
             extraRoot = null;
             riftRoot = null;
-            polishRoot = null;
+            detailRoot = null;
             bossExitDirection = Vector3.zero;
             bossFacing = Quaternion.identity;
             bossFacingRadians = 0f;

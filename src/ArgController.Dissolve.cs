@@ -39,9 +39,9 @@ namespace BeyondTheWall
                     renderer.forceRenderingOff = true;
                     if (!copyWasActive) continue;
                     var filter = renderer.GetComponent<MeshFilter>();
-                    var smesh = renderer.TryCast<SkinnedMeshRenderer>();
+                    var skinned = renderer.TryCast<SkinnedMeshRenderer>();
                     Mesh mesh = null;
-                    if (smesh != null) { mesh = new Mesh(); smesh.BakeMesh(mesh); }
+                    if (skinned != null) { mesh = new Mesh(); skinned.BakeMesh(mesh); }
                     else if (filter != null && filter.sharedMesh != null && filter.sharedMesh.isReadable) mesh = UnityEngine.Object.Instantiate(filter.sharedMesh);
                     if (mesh == null) continue;
                     part.mesh = mesh;
@@ -71,15 +71,15 @@ namespace BeyondTheWall
                         part.triangles.Add(triangles); part.times.Add(times);
                     }
                 }
-                var fonts = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
+                var font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
                 for (int i = 0; i < 192; i++)
                 {
                     var sign = new GameObject(i % 2 == 0 ? "0" : "1");
                     sign.transform.SetParent(d.root.transform, false);
                     var text = sign.AddComponent<TextMesh>();
-                    text.text = sign.name; text.font = fonts; text.fontSize = 32; text.characterSize = 0.12f;
+                    text.text = sign.name; text.font = font; text.fontSize = 32; text.characterSize = 0.12f;
                     text.anchor = TextAnchor.MiddleCenter; text.color = new Color(0.3f, 1f, 0.85f, 1f);
-                    if (fonts != null) sign.GetComponent<MeshRenderer>().sharedMaterial = fonts.material;
+                    if (font != null) sign.GetComponent<MeshRenderer>().sharedMaterial = font.material;
                     Vector3 position = d.position + new Vector3((float)rng.NextDouble() - 0.5f, (float)rng.NextDouble() * 1.9f, (float)rng.NextDouble() - 0.5f);
                     if (d.parts.Count > 0)
                     {
@@ -116,7 +116,7 @@ namespace BeyondTheWall
                     {
                         if (renderer == null || renderer.GetComponentInParent<Prop>() != null) continue;
                         bool tracked = false;
-                        foreach (var tracked_part in d.parts) if (tracked_part.original == renderer) { tracked = true; break; }
+                        foreach (var trackedPart in d.parts) if (trackedPart.original == renderer) { tracked = true; break; }
                         if (!tracked) d.parts.Add(new DissolvePart { original = renderer, hidden = renderer.forceRenderingOff });
                         renderer.forceRenderingOff = true;
                     }

@@ -469,16 +469,16 @@ namespace BeyondTheWall
         {
             return DetailedCrystal(parent, name);
         }
-        private void BuildBossPolish()
+        private void BuildBossDetail()
         {
-            polishRoot = new GameObject("Pooled boss impact and rift detail"); polishRoot.transform.SetParent(bossRoot.transform, false);
+            detailRoot = new GameObject("Pooled boss impact and rift detail"); detailRoot.transform.SetParent(bossRoot.transform, false);
             Material debrisMaterial = BossMaterial(new Color(.12f, .085f, .1f));
             Material glow = BossGlow(new Color(.32f, .64f, .85f));
             for (int i = 0; i < impactDebris.Length; i++)
-                impactDebris[i] = BossPart(polishRoot, "Impact splinter", PrimitiveType.Cube,
+                impactDebris[i] = BossPart(detailRoot, "Impact splinter", PrimitiveType.Cube,
                     Vector3.zero, Vector3.one, debrisMaterial).transform;
             for (int i = 0; i < riftRim.Length; i++)
-                riftRim[i] = BossPart(polishRoot, "Fractured luminous rift edge", PrimitiveType.Capsule,
+                riftRim[i] = BossPart(detailRoot, "Fractured luminous rift edge", PrimitiveType.Capsule,
                     Vector3.zero, Vector3.one, glow).transform;
         }
     }

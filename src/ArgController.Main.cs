@@ -109,7 +109,7 @@ namespace BeyondTheWall
         private AudioSource bossAudio;
         private AudioClip bossClip;
         private bool bossMusicAttempted;
-        private GameObject polishRoot;
+        private GameObject detailRoot;
         private Vector3 bossExitDirection;
         private GameObject riftRoot;
         private Transform riftOpening;
@@ -419,7 +419,7 @@ namespace BeyondTheWall
             if (DrawHostCapture()) return;
 
             if (!debugMenuOpen) return;
-            DrawBentleyMenu();
+            DrawDebugMenu();
         }
 
         // ===================== DEBUG SPAWN CONTROLS =====================

@@ -21,14 +21,14 @@ public partial class ArgController : MonoBehaviour
     private bool LateEntitiesHidden => SpawningPaused || (SharedFollower
         ? replica is not null && (replica.Request & 2u) != 0 : debugLateHidden);
 
-    private void AnimateBossPolish(Vector3 ground, bool exit)
+    private void AnimateBossDetail(Vector3 ground, bool exit)
     {
-        if (polishRoot == null)
+        if (detailRoot == null)
         {
-            BuildBossPolish();
+            BuildBossDetail();
         }
 
-        polishRoot.SetActive(!exit);
+        detailRoot.SetActive(!exit);
         if (exit)
         {
             return;
@@ -546,7 +546,7 @@ public partial class ArgController : MonoBehaviour
         return activated;
     }
 
-    private void DrawBentleyMenu()
+    private void DrawDebugMenu()
     {
         PrepareMenuStyles();
         var oldMatrix = GUI.matrix;
