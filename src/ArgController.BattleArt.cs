@@ -61,7 +61,7 @@ namespace BeyondTheWall
                 attackHands[arm].rotation = Quaternion.LookRotation((elbow - shoulder).normalized, finalWalk.forward);
                 AnimateBossFingers(arm, windup, strike, recovery);
             }
-            bool waveActive = !retreating && bossGroundReady && bossAttack == 2 && bossPhase >= 1.8f && bossPhase < 2.5f;
+            bool waveActive = !retreating && bossGroundReady && bossAttack == 2 && bossPhase >= FinalBossRules.Warning && bossPhase < FinalBossRules.ImpactEnd;
             waveRoot.SetActive(waveActive);
             if (!waveActive) return;
             float radius = FinalBossRules.WaveRadius(bossPhase);
@@ -183,7 +183,7 @@ namespace BeyondTheWall
         void TickWarningArt()
         {
             if (warningEdge == null) return;
-            float pulse = .65f + .25f * Mathf.Sin(bossPhase * (bossPhase < 1.8f ? 10f : 18f)); Color bright = new Color(1f, .25f, .42f, pulse);
+            float pulse = .65f + .25f * Mathf.Sin(bossPhase * (bossPhase < FinalBossRules.Warning ? 10f : 18f)); Color bright = new Color(1f, .25f, .42f, pulse);
             foreach (string p in new[] { "_BaseColor", "_Color" }) if (warningEdge.HasProperty(p)) warningEdge.SetColor(p, bright);
             if (bossMark != null)
             {
@@ -283,7 +283,7 @@ namespace BeyondTheWall
         }
         void TryArenaReturn(PlayerCharacter player)
         {
-            if (!arenaArrived || arenaReturned || bossState != 2 || Time.unscaledTime - bossWonAt < 16f || BossLocalDead || player == null || Time.unscaledTime < returnRetry) return;
+            if (!arenaArrived || arenaReturned || bossState != 2 || Time.unscaledTime - bossWonAt < FinalBossRules.EndingEnd || BossLocalDead || player == null || Time.unscaledTime < returnRetry) return;
             returnRetry = Time.unscaledTime + 1f;
             if (arenaReturnSnapshot == null) { return; }
             Vector3 source = bossClearing + Vector3.up * ArenaDepth;

@@ -61,7 +61,7 @@ namespace BeyondTheWall
                     bossClearingReady = true;
                     bossFacingRadians = frame.BellScale;
                     bossFacing = Quaternion.Euler(0f, bossFacingRadians * Mathf.Rad2Deg, 0f);
-                    bossBodyRest = finalWalk.InverseTransformPoint(bossClearing + Vector3.up * 16f);
+                    bossBodyRest = finalWalk.InverseTransformPoint(bossClearing + Vector3.up * FinalBossRules.BodyLift);
                 }
                 if (bossState == 2)
                 {
@@ -115,8 +115,8 @@ namespace BeyondTheWall
                 if (!cut) bossBells[i].transform.localRotation = Quaternion.Euler(0, 0, BellExposed(i) ? Mathf.Sin(now * 8) * 14f : 0f);
             }
             UpdateBellHighlights();
-            bossMark.SetActive(!won && bossPhase < 2.5f && bossAttack != 1 && bossAttack < 3);
-            bossSweepMark.SetActive(!won && bossPhase < 2.5f && bossAttack == 1);
+            bossMark.SetActive(!won && bossPhase < FinalBossRules.ImpactEnd && bossAttack != 1 && bossAttack < 3);
+            bossSweepMark.SetActive(!won && bossPhase < FinalBossRules.ImpactEnd && bossAttack == 1);
             Vector3 attackTarget = bossTarget;
             AnimateBossAttack(attackTarget, won);
             AnimateExtraAttacks(attackTarget, won || !bossGroundReady);
@@ -139,12 +139,12 @@ namespace BeyondTheWall
         private void DrawFinalBoss()
         {
             if (DrawBossDeath()) return;
-            if (arenaArrived && !arenaReturned && bossState == 2 && Time.unscaledTime - bossWonAt >= 16f)
+            if (arenaArrived && !arenaReturned && bossState == 2 && Time.unscaledTime - bossWonAt >= FinalBossRules.EndingEnd)
             {
                 GUI.Box(new Rect(Screen.width / 2 - 240, Screen.height - 80, 480, 55), "Returning to the surface...\n" + bossNotice);
             }
             PlayerCharacter body = LocalBossPlayer();
-            if (bossState == 0 || (bossState == 1 && !OnFinalWalk(body)) || (bossState == 2 && Time.unscaledTime - bossWonAt >= 16f)) {
+            if (bossState == 0 || (bossState == 1 && !OnFinalWalk(body)) || (bossState == 2 && Time.unscaledTime - bossWonAt >= FinalBossRules.EndingEnd)) {
                 return;
             }
             if (bossState == 1)

@@ -152,7 +152,7 @@ namespace BeyondTheWall
                     HoldBossPlayer(d);
                     Cursor.visible = true;
                     Cursor.lockState = CursorLockMode.None;
-                    if (elapsed >= 7f && Application.isFocused && (GetAsyncKeyState(13) & 0x8000) != 0) RequestBossRespawn(d, entry);
+                    if (elapsed >= FinalBossRules.Dissolve && Application.isFocused && (GetAsyncKeyState(13) & 0x8000) != 0) RequestBossRespawn(d, entry);
                 }
             }
         }
@@ -268,7 +268,7 @@ namespace BeyondTheWall
         private bool DrawBossDeath()
         {
             if (!bossDissolves.TryGetValue(sharedLocal, out BossDissolve d) || d.player == null || !d.player.isLocalPlayer) return false;
-            if (Time.unscaledTime - d.start < 7f)
+            if (Time.unscaledTime - d.start < FinalBossRules.Dissolve)
             {
                 GUI.Box(new Rect(Screen.width / 2 - 170, Screen.height - 100, 340, 55), "CONNECTION TO REALITY LOST\n01001100 01001111 01010011 01010100");
                 return true;
@@ -312,7 +312,7 @@ namespace BeyondTheWall
             bool visible = bossAttack >= 3 && bossAttack <= 5 && FinalBossRules.EffectsVisible(bossAttack, bossPhase, retreating);
             extraRoot.SetActive(visible);
             if (!visible) return;
-            bool burst = bossPhase >= 1.8f;
+            bool burst = bossPhase >= FinalBossRules.Warning;
             float settle = FinalBossRules.Smooth((bossPhase - 1.25f) / .55f);
             for (int i = 0; i < 3; i++)
             {

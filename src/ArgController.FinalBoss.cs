@@ -217,8 +217,8 @@ public partial class ArgController
                 if (bossState == 1 && bossMask != 0b111)
                 {
                     float elapsed = Time.unscaledTime - bossEpoch;
-                    bossPhase = elapsed % 5.2f;
-                    int cycle = (int)(elapsed / 5.2f);
+                    bossPhase = elapsed % FinalBossRules.Cycle;
+                    int cycle = (int)(elapsed / FinalBossRules.Cycle);
                     if (cycle != bossCycle)
                     {
                         bossSurfaceCache.Clear();
@@ -348,7 +348,7 @@ public partial class ArgController
             }
             else if (bossState == 1)
             {
-                float maximum = bossAttack == 8 ? 8.5f : 5.2f;
+                float maximum = bossAttack == 8 ? FinalBossRules.LaserFinish : FinalBossRules.Cycle;
                 bossPhase = Math.Min(maximum - .001f,
                     bossPhase + Math.Min(.1f, Time.unscaledDeltaTime));
                 if (Time.unscaledTime - bossReplicaAt > 8f)
@@ -388,7 +388,7 @@ public partial class ArgController
             }
 
             return BossLocalDead || (arenaArrived && !arenaReturned) || bossState == 1 ||
-                   bossState == 2 && Time.unscaledTime - bossWonAt < 16f;
+                   bossState == 2 && Time.unscaledTime - bossWonAt < FinalBossRules.EndingEnd;
         }
         catch (Exception exception)
         {
@@ -445,7 +445,7 @@ public partial class ArgController
             return;
         if (f.Type == 5)
             RingBossBell(from, f.Request);
-        if (f.Type == 7 && bossDead.TryGetValue(from, out float dead) && Time.unscaledTime - dead >= 7f)
+        if (f.Type == 7 && bossDead.TryGetValue(from, out float dead) && Time.unscaledTime - dead >= FinalBossRules.Dissolve)
         {
             bossDead.Remove(from);
             bossDeathEvents.Remove(from);

@@ -14,7 +14,7 @@ namespace BeyondTheWall
             {
                 laserHistory.Enqueue(new System.Collections.Generic.KeyValuePair<float, Vector3>(
                     Time.unscaledTime, target.transform.position + Vector3.up));
-                while (laserHistory.Count > 0 && laserHistory.Peek().Key <= Time.unscaledTime - .85f)
+                while (laserHistory.Count > 0 && laserHistory.Peek().Key <= Time.unscaledTime - FinalBossRules.LaserDelay)
                     bossTarget = laserHistory.Dequeue().Value;
             }
 
@@ -42,7 +42,7 @@ namespace BeyondTheWall
                 }
             }
 
-            if (Time.unscaledTime - bossEpoch >= 8.5f)
+            if (Time.unscaledTime - bossEpoch >= FinalBossRules.LaserFinish)
             {
                 bossState = 2;
                 bossWonAt = Time.unscaledTime;
@@ -207,8 +207,8 @@ namespace BeyondTheWall
         {
             float phase = bossPhase;
             bool firing = FinalBossRules.LaserActive(phase);
-            float charge = FinalBossRules.Smooth(phase / 2f);
-            float retreat = 1f - FinalBossRules.Smooth((phase - 7.5f) / .6f);
+            float charge = FinalBossRules.Smooth(phase / FinalBossRules.LaserFire);
+            float retreat = 1f - FinalBossRules.Smooth((phase - FinalBossRules.LaserStop) / .6f);
 
             Vector3 axis = (end - origin).normalized;
             if (axis.sqrMagnitude < .01f) axis = Vector3.down;
@@ -226,7 +226,7 @@ namespace BeyondTheWall
             laserImpact.position = end;
             laserImpact.localScale = Vector3.one * (1.1f + .18f * Mathf.Sin(phase * 25f));
 
-            laserGuide.gameObject.SetActive(phase < 2f);
+            laserGuide.gameObject.SetActive(phase < FinalBossRules.LaserFire);
             BeamSegment(laserGuide, origin, end, .045f);
             foreach (Transform part in new[] { laserBeam, laserSheath, laserHalo })
                 part.gameObject.SetActive(firing);
@@ -248,8 +248,8 @@ namespace BeyondTheWall
             }
             for (int i = 0; i < laserCharge.Length; i++)
             {
-                Transform ring = laserCharge[i]; ring.gameObject.SetActive(phase < 7.5f);
-                if (phase >= 7.5f) continue;
+                Transform ring = laserCharge[i]; ring.gameObject.SetActive(phase < FinalBossRules.LaserStop);
+                if (phase >= FinalBossRules.LaserStop) continue;
                 float a = i * Mathf.PI * 2 / 32f + phase * 1.8f;
                 float b = (i + 1) * Mathf.PI * 2 / 32f + phase * 1.8f;
                 float r = firing ? 1.6f : Mathf.Lerp(5f, 1.3f, charge);

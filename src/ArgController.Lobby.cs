@@ -65,7 +65,7 @@ public partial class ArgController : MonoBehaviour
                 uint read = 0; CSteamID from = default;
                 if (!SteamNetworking.ReadP2PPacket(buffer, size, ref read, ref from, SharedChannel)) break;
                 ulong sender = (ulong)from;
-                if (read != 102 || !sharedRoster.TryGetValue(sender, out PlayerCharacter senderPlayer) || sender == sharedLocal) continue;
+                if (read != SharedCodec.PacketSize || !sharedRoster.TryGetValue(sender, out PlayerCharacter senderPlayer) || sender == sharedLocal) continue;
                 byte[] managed = new byte[read];
                 for (int k = 0; k < managed.Length; k++) managed[k] = buffer[k];
                 if (!SharedCodec.TryDecode(managed, out SharedFrame frame) || frame.Host != sharedHost || frame.Actor != senderPlayer.netId) continue;

@@ -34,7 +34,7 @@ public partial class ArgController : MonoBehaviour
             return;
         }
 
-        float a = bossPhase - 1.8f;
+        float a = bossPhase - FinalBossRules.Warning;
         for (int i = 0; i < impactDebris.Length; i++)
         {
             var p = impactDebris[i];
@@ -84,7 +84,7 @@ public partial class ArgController : MonoBehaviour
 
     private void AnimateBossExit(float elapsed)
     {
-        if (elapsed >= 11f)
+        if (elapsed >= FinalBossRules.RunEnd)
         {
             bossBody.SetActive(false);
             HideExitRift();
@@ -95,7 +95,7 @@ public partial class ArgController : MonoBehaviour
         float release = FinalBossRules.Smooth(elapsed / 0.65f);
         float recoil = FinalBossRules.Smooth((elapsed - 0.75f) / 0.22f);
         float correction = FinalBossRules.Smooth((elapsed - 1.25f) / 0.6f);
-        float leave = Mathf.Max(0f, elapsed - 3f);
+        float leave = Mathf.Max(0f, elapsed - FinalBossRules.RageEnd);
         float travel = FinalBossRules.Smooth(leave / 0.65f);
         float tease = leave * 5.5f;
         bossExitDirection = Vector3.forward;
@@ -127,7 +127,7 @@ public partial class ArgController : MonoBehaviour
                 p.localRotation = motion * bossRestRotations[i];
             }
         }
-        bossBody.SetActive(elapsed < 11f);
+        bossBody.SetActive(elapsed < FinalBossRules.RunEnd);
     }
 
     private void AnimateRiftAttacks(Vector3 ground, bool retreating)
