@@ -245,7 +245,7 @@ namespace BeyondTheWall
             GameObject o = GameObject.CreatePrimitive(PrimitiveType.Cube); o.name = name; o.transform.SetParent(customArenaRoot.transform, false);
             o.transform.localPosition = position; o.transform.localScale = scale; o.layer = arenaCollisionLayer; ApplyMaterial(o, material);
             BoxCollider collider = o.GetComponent<BoxCollider>();
-            collider.includeLayers = (LayerMask)ArenaPlayerContactLayers();
+            collider.includeLayers = ArenaPlayerContactLayers();
             collider.excludeLayers = 0;
             collider.layerOverridePriority = 100;
             collider.center = Vector3.zero; collider.size = Vector3.one; collider.isTrigger = false; collider.enabled = true; return o;

@@ -117,20 +117,19 @@ namespace BeyondTheWall
             UpdateBellHighlights();
             bossMark.SetActive(!won && bossPhase < FinalBossRules.ImpactEnd && bossAttack != 1 && bossAttack < 3);
             bossSweepMark.SetActive(!won && bossPhase < FinalBossRules.ImpactEnd && bossAttack == 1);
-            Vector3 attackTarget = bossTarget;
-            AnimateBossAttack(attackTarget, won);
-            AnimateExtraAttacks(attackTarget, won || !bossGroundReady);
-            AnimateRiftAttacks(attackTarget, won || !bossGroundReady);
-            AnimateBossDetail(attackTarget, won || !bossGroundReady);
+            AnimateBossAttack(bossTarget, won);
+            AnimateExtraAttacks(bossTarget, won || !bossGroundReady);
+            AnimateRiftAttacks(bossTarget, won || !bossGroundReady);
+            AnimateBossDetail(bossTarget, won || !bossGroundReady);
 
             if (!bossGroundReady)
             {
                 bossMark.SetActive(false);
                 bossSweepMark.SetActive(false);
             }
-            bossMark.transform.position = attackTarget + Vector3.up * 0.12f;
-            bossSweepMark.transform.position = attackTarget + Vector3.up * 0.12f;
-            bossMark.transform.localScale = bossAttack == 1 ? new Vector3(2.8f, 0.06f, 18f) : Vector3.Scale(new Vector3(bossAttack==2 ? 12 : 6, 0.06f, bossAttack==2 ? 12 : 6), Vector3.one);
+            bossMark.transform.position = bossTarget + Vector3.up * 0.12f;
+            bossSweepMark.transform.position = bossTarget + Vector3.up * 0.12f;
+            bossMark.transform.localScale = bossAttack == 1 ? new Vector3(2.8f, 0.06f, 18f) : new Vector3(bossAttack==2 ? 12 : 6, 0.06f, bossAttack==2 ? 12 : 6);
             TickWarningArt();
             AnimateFinalLaser();
             AnimateSkyRip();
@@ -170,7 +169,7 @@ namespace BeyondTheWall
                     GUIStyle endStyle = new GUIStyle(GUI.skin.label);
                     endStyle.alignment = TextAnchor.MiddleCenter;
                     endStyle.fontSize = Math.Max(24, Screen.height / 20);
-                    GUI.Label(new Rect(0, Screen.height / 2 - VK_2, Screen.width, 100), "TO BE CONTINUED", endStyle);
+                    GUI.Label(new Rect(0, Screen.height / 2 - 50, Screen.width, 100), "TO BE CONTINUED", endStyle);
                     GUI.color = oldEnd;
                 }
                 return;

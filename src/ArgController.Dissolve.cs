@@ -241,8 +241,8 @@ namespace BeyondTheWall
             }
             if (!safe) { bossNotice = "No safe standing space near the arena yet. Retry in a moment."; return; }
             d.ready = true; bossNotice = "";
-            if (SharedDriver) { var f = NewSharedFrame(7); HandleBossRequest(id, f); }
-            else { var f = NewSharedFrame(7); SendShared(sharedAuthority, f); }
+            if (SharedDriver) HandleBossRequest(id, NewSharedFrame(7));
+            else SendShared(sharedAuthority, NewSharedFrame(7));
         }
 
         private void EndBossDissolve(ulong id, bool force)
@@ -374,7 +374,6 @@ namespace BeyondTheWall
                     ConfigureArenaGround(p); arenaArrivalPoint = p.transform.position; arenaReturnSnapshot = new HostPhysicsSnapshot(p); snapshot.Restore(); arenaArrived = true; if (SharedDriver) bossGrace[BossId(p)] = Time.unscaledTime + 8f; Plugin.LogSource.LogInfo("Local player placed on validated arena ground."); return;
                 }
             }
-            return;
         }
 
         private Vector3 LaserOrigin() { return bossBody.transform.TransformPoint(new Vector3(0f, 49.35f, 6.5f)); }

@@ -65,7 +65,7 @@ namespace BeyondTheWall
 
         private void AnimateFinalLaser()
         {
-            if (!bossState.Equals(1) || !bossMask.Equals(7) || !bossAttack.Equals(8))
+            if (bossState != 1 || bossMask != 7 || bossAttack != 8)
             {
                 if (laserRoot != null) laserRoot.SetActive(false);
                 return;
@@ -107,7 +107,7 @@ namespace BeyondTheWall
 
         private void AnimateSkyRip()
         {
-            if (!bossState.Equals(1) || !bossAttack.Equals(6) || bossPhase >= 4.6f)
+            if (bossState != 1 || bossAttack != 6 || bossPhase >= 4.6f)
             {
                 if (skyRipRoot != null) skyRipRoot.SetActive(false);
                 return;
@@ -367,9 +367,9 @@ namespace BeyondTheWall
 
         private void TickBossMusic()
         {
-            if (bossState.Equals(1) && !bossMusicAttempted) { bossMusicAttempted = true; LoadBossMusic(); }
+            if (bossState == 1 && !bossMusicAttempted) { bossMusicAttempted = true; LoadBossMusic(); }
             if (bossAudio == null) return;
-            if (bossState.Equals(1))
+            if (bossState == 1)
             {
                 bossAudio.volume = 0.22f;
                 if (!bossAudio.isPlaying) bossAudio.Play();

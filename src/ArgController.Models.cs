@@ -250,8 +250,7 @@ material.SetFloat("_AlphaClip",0f);material.DisableKeyword("_ALPHATEST_ON");mate
    var frustum=camera!=null?GeometryUtility.CalculateFrustumPlanes(camera):null;
    foreach(var renderer in renderers){
     if(renderer.enabled&&!renderer.forceRenderingOff&&renderer.gameObject.activeInHierarchy)rendering++;
-    var renderedWorldBounds=renderer.isVisible;
-    if(renderedWorldBounds)visible++;
+    if(renderer.isVisible)visible++;
     if(frustum!=null&&GeometryUtility.TestPlanesAABB(frustum,renderer.bounds))inCamera++;
    }
    Plugin.LogSource.LogInfo($"Figure render audit: {activeFigure.name}, enabled={rendering}/{renderers.Length}, visible={visible}, in-camera={inCamera}, world-layer-visible={(camera!=null&&(camera.cullingMask&1)!=0)}, position={activeFigure.transform.position}");

@@ -27,8 +27,7 @@ internal static class CorpseReturnPlacement
                 float angle = sample * Mathf.PI * 2 / samples;
                 Vector3 top = origin + new Vector3((float)Math.Cos(angle) * radius, 1,
                     (float)Math.Sin(angle) * radius);
-                var hitsRaw = Physics.RaycastAll(top, Vector3.down, 4, -1, QueryTriggerInteraction.Ignore);
-                var hits = hitsRaw.ToArray();
+                var hits = Physics.RaycastAll(top, Vector3.down, 4, -1, QueryTriggerInteraction.Ignore).ToArray();
                 // Il2CppStructArray lacks List order helpers; keep the nearby descent first.
                 for (int i = 0; i < hits.Length; i++)
                     for (int j = i + 1; j < hits.Length; j++)
