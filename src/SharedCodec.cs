@@ -9,7 +9,7 @@ namespace BeyondTheWall;
 /// </summary>
 public sealed class SharedFrame
 {
-    public byte Type; public byte Kind; public byte Request; public ulong Host; public UInt64 Nonce; public ulong Target; public ulong Recipient;
+    public byte Type; public byte Kind; public byte Request; public ulong Host; public ulong Nonce; public ulong Target; public ulong Recipient;
     public uint Actor; public uint Sequence; public uint Event;
     public float X, Y, Z, Yaw, Remaining, BellX, BellY, BellZ, BellScale;
     public int White, Black;
