@@ -269,7 +269,7 @@ namespace BeyondTheWall
                 return;
             if (Mirror.NetworkServer.active)
             {
-                if (capturedHost != null || player.rb == null || player.registry == null ||
+                if (capturedPlayer != null || player.rb == null || player.registry == null ||
                     player.registry.corpsePrefab == null || player.playerNetworking == null)
                     return;
                 savedUpdate = player.bypassUpdate;
@@ -282,7 +282,7 @@ namespace BeyondTheWall
                 savedCursorVisible = Cursor.visible;
                 savedCursorLock = Cursor.lockState;
                 capturedPhysics = new HostPhysicsSnapshot(player);
-                capturedHost = player;
+                capturedPlayer = player;
                 captureWasHost = true;
                 captureActive = true;
                 returnNotice = "";
@@ -304,7 +304,7 @@ namespace BeyondTheWall
                 }
                 catch
                 {
-                    ReleaseHost(true);
+                    ReleaseCapture(true);
                     throw;
                 }
             }
@@ -319,7 +319,7 @@ namespace BeyondTheWall
                 savedCursorVisible = Cursor.visible;
                 savedCursorLock = Cursor.lockState;
                 capturedPhysics = new HostPhysicsSnapshot(player);
-                capturedHost = player;
+                capturedPlayer = player;
                 captureWasHost = false;
                 capturedCorpse = null;
                 captureActive = true;
@@ -338,21 +338,21 @@ namespace BeyondTheWall
                 }
                 catch
                 {
-                    ReleaseHost(true);
+                    ReleaseCapture(true);
                     throw;
                 }
             }
         }
 
-        private bool UpdateHostCapture()
+        private bool UpdateCapture()
         {
             if (!captureActive)
                 return false;
-            if (capturedHost == null ||
+            if (capturedPlayer == null ||
                 (captureWasHost ? !Mirror.NetworkServer.active : !Mirror.NetworkClient.isConnected) ||
-                !capturedHost.gameObject.activeInHierarchy)
+                !capturedPlayer.gameObject.activeInHierarchy)
             {
-                ReleaseHost(true);
+                ReleaseCapture(true);
                 return false;
             }
             Cursor.lockState = CursorLockMode.None;
@@ -363,7 +363,7 @@ namespace BeyondTheWall
                 (GetAsyncKeyState(13) & 32768) != 0)
             {
                 nextReturnAttempt = Time.unscaledTime + 1f;
-                ReleaseHost(false);
+                ReleaseCapture(false);
                 return captureActive;
             }
             return true;
@@ -381,11 +381,11 @@ namespace BeyondTheWall
             }
         }
 
-        private void ReleaseHost(bool force = false)
+        private void ReleaseCapture(bool force = false)
         {
             if (!captureActive)
                 return;
-            PlayerCharacter player = capturedHost;
+            PlayerCharacter player = capturedPlayer;
             if (!force && player != null && capturedCorpse != null && capturedPhysics != null && Mirror.NetworkServer.active)
             {
                 try
@@ -426,7 +426,7 @@ namespace BeyondTheWall
                 Plugin.LogSource.LogInfo("Capture return: restored avatar physics and controls; connection preserved.");
             }
             capturedPhysics = null;
-            capturedHost = null;
+            capturedPlayer = null;
             captureActive = false;
             capturedCorpse = null;
             Cursor.lockState = savedCursorLock;
@@ -435,9 +435,9 @@ namespace BeyondTheWall
             ScheduleNextEvent(75f, 210f);
         }
 
-        private bool DrawHostCapture()
+        private bool DrawCapture()
         {
-            if (capturedHost == null)
+            if (capturedPlayer == null)
                 return false;
             int oldDepth = GUI.depth;
             Color oldColor = GUI.color;
@@ -460,7 +460,7 @@ namespace BeyondTheWall
             GUI.enabled = Time.unscaledTime - capturedAt > 1f;
             if (GUI.Button(new Rect(left + 40f, top + 115f, width - 80f, 44f), "Return to play  [Enter]"))
             {
-                ReleaseHost(false);
+                ReleaseCapture(false);
             }
             GUI.enabled = oldEnabled;
             GUI.color = oldColor;

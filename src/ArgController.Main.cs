@@ -155,7 +155,7 @@ namespace BeyondTheWall
         private bool bossEWasDown;
         private bool bossFailed;
         private bool bossEntryObserved;
-        private PlayerCharacter capturedHost;
+        private PlayerCharacter capturedPlayer;
         private Corpse capturedCorpse;
         private HostPhysicsSnapshot capturedPhysics;
         private bool savedUpdate;
@@ -275,7 +275,7 @@ namespace BeyondTheWall
 
             if (bossState==1 && !BossLocalDead) PollDebugKeysFallback();
             if (TickFinalBoss()) return;
-            if (UpdateHostCapture()) { SetDebugMenu(false); return; }
+            if (UpdateCapture()) { SetDebugMenu(false); return; }
 
             bool dreaming = false;
             {
@@ -416,7 +416,7 @@ namespace BeyondTheWall
         {
             DrawFinalBoss();
             if (BossLocalDead) return;
-            if (DrawHostCapture()) return;
+            if (DrawCapture()) return;
 
             if (!debugMenuOpen) return;
             DrawDebugMenu();

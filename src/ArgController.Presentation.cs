@@ -333,7 +333,7 @@ public partial class ArgController : MonoBehaviour
 
     public void OnDestroy()
     {
-        ReleaseHost(true);
+        ReleaseCapture(true);
         ClearActiveFigure();
         ClearLateEntities();
         DisposeChaseMusic();
