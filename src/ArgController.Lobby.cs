@@ -127,7 +127,7 @@ public partial class ArgController : MonoBehaviour
                 bossDead.Clear(); bossDeathEvents.Clear();
                 if (bossState == 1) bossEpoch = Time.unscaledTime - FinalBossRules.CombatElapsed(bossAttack, bossCycle, bossPhase);
                 else if (bossState == 0) { bossEpoch = Time.unscaledTime; bossPhase = 0; bossCycle = -1; }
-                if (SharedFollower) ReloadOwnProgress();
+                if (SharedFollower) LoadOwnProgress();
                 sharedAuthority = desired; sharedAuthorityNonce = desiredNonce; sharedSnapshotAt = 0;
                 ScheduleNextEvent(45f, 100f);
                 Plugin.LogSource.LogInfo("Shared encounters: " + (SharedFollower ? "following lobby encounter leader" : "leading lobby encounters") + "; modded peers=" + sharedPeers.Count);
@@ -147,8 +147,8 @@ public partial class ArgController : MonoBehaviour
             }
         }
     }
-    // A follower shows the leader's progress; its own, unchanged while it followed, is in its file.
-    private void ReloadOwnProgress()
+    // This player's saved progress, or none. A follower shows the leader's and loads its own again when it stops following.
+    private void LoadOwnProgress()
     {
         try { progress.Load(File.Exists(progressPath) ? File.ReadAllText(progressPath) : "0,0,0"); }
         catch (Exception e) { Plugin.LogSource.LogWarning("Progress load: " + e.Message); }

@@ -255,8 +255,7 @@ namespace BeyondTheWall
             LoadChaseMusic();
             progressPath = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location),
                 "BeyondTheWall.progress.txt");
-            try { if (File.Exists(progressPath)) progress.Load(File.ReadAllText(progressPath)); }
-            catch (Exception e) { Plugin.LogSource.LogWarning("Progress load: " + e.Message); }
+            LoadOwnProgress();
             lastNoticeTick = Time.time;
             nextEventAt = Mathf.Infinity;
             nextScanAt = Mathf.Infinity;

@@ -259,7 +259,7 @@ material.SetFloat("_AlphaClip",0f);material.DisableKeyword("_ALPHATEST_ON");mate
  bool SharedFollower=>sharedAuthority!=0&&sharedAuthority!=sharedLocal;
  bool SharedDriver=>!SharedFollower;
  void ResetShared(){
-  if(SharedFollower)ReloadOwnProgress();
+  if(SharedFollower)LoadOwnProgress();
   ResetFinalBoss();
   if(sharedAuthority!=0){ClearActiveFigure();ClearLateEntities();}
   sharedPeers.Clear();sharedRoster.Clear();
