@@ -39,7 +39,7 @@ namespace BeyondTheWall{ public partial class ArgController:MonoBehaviour {
    triangles.Add(i+1);triangles.Add(i+cols+1);triangles.Add(i+cols);
   }
   MeshPart(root,"Red jingle bell shell",center+Vector3.up*(size*0.52f),size,verts,triangles,red);
-  Shape(root,"Dark hollow behind sound slots",center+Vector3.up*(size*0.52f),Vector3.one*(size*.88f),hollow);
+  Shape(root,"Dark hollow behind sound slots",center+Vector3.up*(size*0.52f),Vector3.one*(size*.56f),hollow);
   var ringVerts=new List<Vector3>();var loopTriangles=new List<int>();int cross=10,loop=40;
   for(int l=0;l<=loop;l++)for(int crossIndex=0;crossIndex<=cross;crossIndex++){
    float a=2*Mathf.PI*l/loop;float tube=2*Mathf.PI*crossIndex/cross;
