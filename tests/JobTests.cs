@@ -121,9 +121,9 @@ public class JobTests
         using (var host = new Host(progress: "2,4,0"))
         {
             host.RunUntil(() => host.Logged("The Third Bell is present."), 20);
-            float distance = Vector3.Distance(GameObject.Find("The Third Bell").transform.position, Camera.main.transform.position);
-            Assert.InRange(distance, 600f, 700f);
             Transform bell = GameObject.Find("The Third Bell").transform, shell = bell.Find("Red jingle bell shell");
+            float distance = Vector3.Distance(bell.position, Camera.main.transform.position);
+            Assert.InRange(distance, 600f, 700f);
             float shellRadius = shell.GetComponent<MeshFilter>().sharedMesh.bounds.extents.x * shell.localScale.x;
             Assert.True(bell.Find("Dark hollow behind sound slots").localScale.magnitude / 2 < shellRadius * .99f);
             host.RunUntil(() => File.ReadAllText(Host.ProgressPath) == "2,4,1", 1.1f);
